@@ -1,0 +1,45 @@
+using Avalonia.Controls;
+using Avalonia.Media;
+using VelbeVel.Core;
+using VelbeVel.Core.Localization;
+using VelbeVel.Core.Updates;
+using VelbeVel.UI;
+
+namespace VelbeVel.Launcher;
+
+public static class AppInfo
+{
+  public static readonly AppIdentity Identity = new(
+    AppName: "VelbeVel",
+    Site: "https://suite.example/velbevel",
+    Host: "https://mirror.example/velbevel",
+    Repo: null,
+    Asset: @"^VelbeVel-Setup-[\d.]+\.exe$",
+    Env: "VELBEVEL",
+    SuiteSite: SuiteSite);
+
+  public static readonly Avalonia.Media.Color Accent = Avalonia.Media.Color.Parse("#2447F5");
+  public static DockBranding Branding => new(Identity, Accent, Text.Strings["app.tagline"]);
+
+  public const string SuiteSite = "https://suite.example";
+
+  /// <summary>
+  /// An assembly without a version reads as 0.0.0 rather than null.
+  /// </summary>
+  public static Version Version => typeof(AppInfo).Assembly.GetName().Version ?? new Version(0, 0, 0);
+
+  /// <summary>
+  /// The icon asset is opened once on first use and cached; later reads reuse the same WindowIcon.
+  /// </summary>
+  public static WindowIcon Icon =>
+    _icon ??= new WindowIcon(Avalonia.Platform.AssetLoader.Open(
+      new Uri("avares://VelbeVel/Assets/app.ico")));
+  static WindowIcon? _icon;
+
+  /// <summary>
+  /// Usage and error reports share this one update client, so they go to the same host as updates.
+  /// </summary>
+  public static readonly UpdateClient Updates = new(Identity, typeof(AppInfo).Assembly);
+  public static readonly UsageStats Usage = new(Updates);
+  public static readonly ErrorReports Errors = new(Updates);
+}
