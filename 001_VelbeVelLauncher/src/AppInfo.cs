@@ -10,13 +10,13 @@ namespace VelbeVel.Launcher;
 public static class AppInfo
 {
   public static readonly AppIdentity Identity = new(
-    AppName: "VelbeVel",
-    Site: "https://suite.example/velbevel",
-    Host: "https://mirror.example/velbevel",
-    Repo: null,
-    Asset: @"^VelbeVel-Setup-[\d.]+\.exe$",
-    Env: "VELBEVEL",
-    SuiteSite: SuiteSite);
+    Name: "VelbeVel",
+    SiteUrl: "https://suite.example/velbevel",
+    PagesUrl: "https://mirror.example/velbevel",
+    GitHubRepo: null,
+    SetupAssetPattern: @"^VelbeVel-Setup-[\d.]+\.exe$",
+    EnvPrefix: "VELBEVEL",
+    StatsUrl: SuiteSite);
 
   public static readonly Avalonia.Media.Color Accent = Avalonia.Media.Color.Parse("#2447F5");
   public static DockBranding Branding => new(Identity, Accent, Text.Strings["app.tagline"]);

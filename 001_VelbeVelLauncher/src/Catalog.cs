@@ -26,21 +26,21 @@ public sealed record CatalogApp(
 
   /// <summary>Screen Love keeps its own page, repository and update asset.</summary>
   public AppIdentity Identity => Slug == "screenlove" ? new AppIdentity(
-    AppName: "ScreenLove",
-    Site: "https://screenlove.example",
-    Host: "https://screenlove-mirror.example",
-    Repo: "NORDATEC/ScreenLove",
-    Asset: @"^ScreenLove-Setup-[\d.]+\.exe$",
-    Env: "SCREENLOVE",
-    SuiteSite: null)
+    Name: "ScreenLove",
+    SiteUrl: "https://screenlove.example",
+    PagesUrl: "https://screenlove-mirror.example",
+    GitHubRepo: "NORDATEC/ScreenLove",
+    SetupAssetPattern: @"^ScreenLove-Setup-[\d.]+\.exe$",
+    EnvPrefix: "SCREENLOVE",
+    StatsUrl: null)
     : new AppIdentity(
-        AppName: Name,
-        Site: "https://suite.example/" + Slug,
-        Host: "https://mirror.example/" + Slug,
-        Repo: null,
-        Asset: @"^" + Name + @"-Setup-[\d.]+\.exe$",
-        Env: Name.ToUpperInvariant(),
-        SuiteSite: "https://suite.example");
+        Name: Name,
+        SiteUrl: "https://suite.example/" + Slug,
+        PagesUrl: "https://mirror.example/" + Slug,
+        GitHubRepo: null,
+        SetupAssetPattern: @"^" + Name + @"-Setup-[\d.]+\.exe$",
+        EnvPrefix: Name.ToUpperInvariant(),
+        StatsUrl: "https://suite.example");
 
   UpdateClient? _updates;
 

@@ -14,9 +14,6 @@ public sealed class AppRunningException : Exception
   public AppRunningException(string app) : base(Text.F("install.running", app)) { }
 }
 
-/// <summary>What <c>Text.T("install.phase." + phase)</c> needs to name.</summary>
-public enum InstallPhase { Checking, Downloading, Installing }
-
 public static class Installs
 {
   /// <summary>What this machine has, matched by display name - that is all the registration

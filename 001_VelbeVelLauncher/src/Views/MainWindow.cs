@@ -335,7 +335,7 @@ public sealed class MainWindow : Window
         // The license line is refreshed after the license window closes, because that window can
         // change the license state.
         window.Closed += (_, _) => ShowLicense();
-        window.Show(manager.Check());
+        window.Show(this);
     }
 
     private void ShowAbout()

@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Media;
 using VelbeVel.Core;
 using VelbeVel.Core.Licensing;
 using VelbeVel.Core.Localization;
@@ -61,7 +62,7 @@ public sealed class LicenseWindow : DockWindow
     public LicenseCheck Install(string text)
     {
         var check = _licenses.Install(text);
-        var accepted = check.Status is LicenseStatus.Valid or LicenseStatus.WrongApp;
+        var accepted = check.Status is LicenseStatus.Valid or LicenseStatus.Expired;
         _message.Classes.Set("error", !accepted);
         _message.Classes.Set("success", accepted);
         _message.Text = accepted ? T("license.installed") : T("license.rejected");
