@@ -48,6 +48,8 @@ public sealed class LauncherApp : Application
       // With KeepInTray the window only hides on close, so closing it ends the program otherwise.
       desktop.ShutdownMode = ShutdownMode.OnMainWindowClose;
       desktop.MainWindow = Window;
+      // The window's size and the minutes counted since the last save are kept on the way out.
+      desktop.Exit += (_, _) => SettingsStore.Save(Settings);
     }
 
     var show = new NativeMenuItem(Text.T("tray.show"));
