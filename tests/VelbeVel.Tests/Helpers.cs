@@ -3,6 +3,7 @@ using System.Text.Json;
 using Avalonia;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using VelbeVel.Core;
 using VelbeVel.Launcher;
 using Xunit;
 
@@ -49,6 +50,10 @@ public sealed class Env : IDisposable
 
 public static class Temp
 {
+    /// <summary>An app whose settings come from VVTEST_* variables.</summary>
+    public static readonly AppIdentity App = new("DockPDF", "https://suite.example/dockpdf", "https://mirror.example/dockpdf",
+        "org/dockpdf", @"^DockPDF-Setup-[\d.]+\.exe$", "VVTEST");
+
     public static string Folder()
     {
         var folder = Path.Combine(Path.GetTempPath(), "velbevel-tests", Guid.NewGuid().ToString("N"));

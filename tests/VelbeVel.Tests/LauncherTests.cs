@@ -43,13 +43,16 @@ public class LauncherTests
         window.GetLogicalDescendants().OfType<StackPanel>()
             .Where(p => p.Children.FirstOrDefault() is TextBlock { Classes: var c } heading && c.Contains("heading") && heading.Text == Text.T(key))
             .SelectMany(p => p.GetLogicalDescendants().OfType<AppCard>())
-            .Select(card => card.GetLogicalDescendants().OfType<TextBlock>().First().Text!).ToList();
+            .Select(Name).ToList();
+
+    /// <summary>A card's first text is its app's name.</summary>
+    static string Name(AppCard card) => card.GetLogicalDescendants().OfType<TextBlock>().First().Text!;
 
     static List<string> Buttons(Control control) =>
         control.GetLogicalDescendants().OfType<Button>().Select(b => (string)b.Content!).ToList();
 
     static AppCard Card(Window window, string name) => window.GetLogicalDescendants().OfType<AppCard>()
-        .Single(card => card.GetLogicalDescendants().OfType<TextBlock>().First().Text == name);
+        .Single(card => Name(card) == name);
 
     static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 

@@ -9,8 +9,7 @@ namespace VelbeVel.Tests;
 
 public class StatsTests
 {
-    static readonly AppIdentity App = new("DockPDF", "https://suite.example/dockpdf", "https://mirror.example/dockpdf",
-        "org/dockpdf", @"^DockPDF-Setup-[\d.]+\.exe$", "VVTEST");
+    static readonly AppIdentity App = Temp.App;
 
     [Fact]
     public void Privacy_rules_install_id_and_minute_cap()

@@ -8,8 +8,7 @@ namespace VelbeVel.Tests;
 public class UpdateTests
 {
     const string Sha = "ABCDEF0123456789ABCDEF0123456789ABCDEF0123456789ABCDEF0123456789";
-    static readonly AppIdentity App = new("DockPDF", "https://suite.example/dockpdf", "https://mirror.example/dockpdf",
-        "org/dockpdf", @"^DockPDF-Setup-[\d.]+\.exe$", "VVTEST");
+    static readonly AppIdentity App = Temp.App;
     static readonly Version Current = new(1, 0, 0);
 
     static UpdateClient Client() => new(App, typeof(UpdateTests).Assembly);
