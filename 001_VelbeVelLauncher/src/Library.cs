@@ -59,7 +59,7 @@ public sealed class Library
     try { LauncherUpdate = await AppInfo.Updates.CheckAsync(); }
     catch { }
     Changed?.Invoke();
-    return _updates.Count;
+    return PendingUpdates;
   }
 
   /// <summary>One run per app at a time; a failure stays on the card for Retry or Dismiss.</summary>
