@@ -61,7 +61,7 @@ public static class Installs
     var start = new ProcessStartInfo(app.ExePath) { UseShellExecute = false,
       WorkingDirectory = Path.GetDirectoryName(app.ExePath)! };
     foreach (var arg in args) start.ArgumentList.Add(arg);
-    Process.Start(start);
+    Process.Start(start)?.Dispose();
   }
 
   /// <summary>Only what this line knows how to do: DockPDF 0.1.1 added <c>--exit</c>, and

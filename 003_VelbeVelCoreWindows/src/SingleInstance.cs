@@ -14,6 +14,7 @@ public sealed class SingleInstance : IDisposable
     private readonly string _showEventName;
     private EventWaitHandle? _showEvent;
     private RegisteredWaitHandle? _wait;
+    private readonly object _showLock = new();
 
     [DllImport("user32.dll")] private static extern bool AllowSetForegroundWindow(int processId);
     private const int ASFW_ANY = -1; // any process may bring its window forward
@@ -36,8 +37,9 @@ public sealed class SingleInstance : IDisposable
     {
         _showEvent = new EventWaitHandle(false, EventResetMode.AutoReset, _showEventName);
         // Auto-reset with a repeating wait: each Set wakes the callback once, on a thread-pool
-        // thread, so the handler must marshal to the UI itself.
-        _wait = ThreadPool.RegisterWaitForSingleObject(_showEvent, (_, _) => onShowRequested(), null, -1, false);
+        // thread, so the handler must marshal to the UI itself. Wake-ups run one at a time, so
+        // two cannot take the same queued request.
+        _wait = ThreadPool.RegisterWaitForSingleObject(_showEvent, (_, _) => { lock (_showLock) onShowRequested(); }, null, -1, false);
     }
 
     /// <summary>A second running instance must still deliver its startup

@@ -68,13 +68,22 @@ public class LauncherTests
     [AvaloniaFact]
     public void The_builtin_catalogue_shows_in_its_sections_with_a_registered_app_installed()
     {
-        using var env = Suite(out _, dockPdfInstalled: true);
+        using var env = Suite(out var folder, dockPdfInstalled: true);
         var window = Open(new Library());
         Assert.Equal(["DockPDF"], Section(window, "section.installed"));
         Assert.Equal(["ScreenLove"], Section(window, "section.available"));
         Assert.Empty(Section(window, "section.soon"));
         Assert.Equal([Text.T("card.open"), Text.T("card.page")], Buttons(Card(window, "DockPDF")));
         Assert.Equal([Text.T("card.install"), Text.T("card.page")], Buttons(Card(window, "ScreenLove")));
+
+        // Installed while the window was open, seen when the window comes back to the front.
+        var screenLove = Path.Combine(folder, "ScreenLove.exe");
+        File.WriteAllText(screenLove, "");
+        new SuiteRegistry().Register("ScreenLove", new Version(1, 0, 0), screenLove);
+        new Window().Show();
+        window.Activate();
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(["ScreenLove", "DockPDF"], Section(window, "section.installed"));
     }
 
     [Fact]

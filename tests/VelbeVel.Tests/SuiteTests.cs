@@ -34,6 +34,8 @@ public class SuiteTests
         Assert.Empty(registry.Installed());
         Assert.True(registry.Register("DockPDF", new Version(2, 0, 0), dockPdf));
         Assert.Equal("2.0.0", registry.Find("DockPDF")!.Version);
+        Assert.True(registry.Register("DockPDF", new Version(2, 1), dockPdf));
+        Assert.Equal("2.1.0", registry.Find("DockPDF")!.Version);
     }
 
     [Fact]

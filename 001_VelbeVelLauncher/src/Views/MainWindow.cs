@@ -122,12 +122,7 @@ public sealed class MainWindow : Window
 
         // Whenever the suite window comes back to the front, reconcile against what is
         // actually installed - the tray applet or an installer can change that while open.
-        if (_start.Automatic)
-        {
-            // Subscribed only for automatic starts, so a window opened any other way does not
-            // refresh on each activation.
-            Activated += (_, _) => _library.RefreshInstalled();
-        }
+        Activated += (_, _) => _library.RefreshInstalled();
 
         Opened += (_, _) =>
         {

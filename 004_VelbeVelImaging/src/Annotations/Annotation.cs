@@ -77,9 +77,9 @@ public abstract class Annotation
         if (square)
         {
             var side = Math.Max(Math.Abs(b.X - a.X), Math.Abs(b.Y - a.Y));
-            // Sign keeps the drag direction. With a zero sign on an axis, that side stays at zero
-            // length.
-            b = new SKPoint(a.X + Math.Sign(b.X - a.X) * side, a.Y + Math.Sign(b.Y - a.Y) * side);
+            // Sign keeps the drag direction; an axis with no offset grows the positive way, so a
+            // straight drag still gives a square.
+            b = new SKPoint(a.X + Math.Sign(b.X - a.X == 0 ? 1 : b.X - a.X) * side, a.Y + Math.Sign(b.Y - a.Y == 0 ? 1 : b.Y - a.Y) * side);
         }
         return new SKRect(Math.Min(a.X, b.X), Math.Min(a.Y, b.Y), Math.Max(a.X, b.X), Math.Max(a.Y, b.Y));
     }

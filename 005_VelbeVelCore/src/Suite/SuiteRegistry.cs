@@ -77,7 +77,7 @@ public sealed class SuiteRegistry
         var entry = new SuiteApp
         {
             Name = name,
-            Version = version.ToString(3),
+            Version = new Version(version.Major, version.Minor, Math.Max(0, version.Build)).ToString(),
             ExePath = exePath,
             Platform = CurrentPlatform,
             LastSeen = DateTime.UtcNow
@@ -98,20 +98,29 @@ public sealed class SuiteRegistry
 
     private List<SuiteApp> Read()
     {
-        try
+        // A writer's exclusive lock is waited for as Update does, up to about one second.
+        for (var tentativi = 0; ; tentativi++)
         {
-            if (!File.Exists(FilePath))
+            try
             {
+                if (!File.Exists(FilePath))
+                {
+                    return [];
+                }
+                // Lettura condivisa: non blocca chi scrive.
+                using var stream = new FileStream(FilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                return Parse(stream);
+            }
+            catch (IOException) when (tentativi < 19)
+            {
+                Thread.Sleep(50);
+            }
+            catch
+            {
+                // Any other read error, or a lock held past the last attempt, yields an empty
+                // list, never an exception.
                 return [];
             }
-            // Lettura condivisa: non blocca chi scrive.
-            using var stream = new FileStream(FilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-            return Parse(stream);
-        }
-        catch
-        {
-            // Any read error yields an empty list, never an exception.
-            return [];
         }
     }
 

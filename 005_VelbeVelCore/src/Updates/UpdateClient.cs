@@ -311,12 +311,22 @@ public sealed class UpdateClient
                 else
                 {
                     http = CreateClient(TimeSpan.FromMinutes(30));
-                    resp = await http.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead, ct);
-                    resp.EnsureSuccessStatusCode();
-                    // Without Content-Length, the size from the feed is used for progress; when
-                    // both are 0 progress is not reported.
-                    total = resp.Content.Headers.ContentLength ?? update.SetupSize;
-                    input = await resp.Content.ReadAsStreamAsync(ct);
+                    try
+                    {
+                        resp = await http.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead, ct);
+                        resp.EnsureSuccessStatusCode();
+                        // Without Content-Length, the size from the feed is used for progress; when
+                        // both are 0 progress is not reported.
+                        total = resp.Content.Headers.ContentLength ?? update.SetupSize;
+                        input = await resp.Content.ReadAsStreamAsync(ct);
+                    }
+                    catch
+                    {
+                        // The finally below is not reached yet, so a refused request is released here.
+                        resp?.Dispose();
+                        http.Dispose();
+                        throw;
+                    }
                 }
 
                 try
