@@ -80,7 +80,6 @@ public class LauncherTests
         var screenLove = Path.Combine(folder, "ScreenLove.exe");
         File.WriteAllText(screenLove, "");
         new SuiteRegistry().Register("ScreenLove", new Version(1, 0, 0), screenLove);
-        new Window().Show();
         window.Activate();
         Dispatcher.UIThread.RunJobs();
         Assert.Equal(["ScreenLove", "DockPDF"], Section(window, "section.installed"));

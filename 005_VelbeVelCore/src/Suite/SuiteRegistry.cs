@@ -77,7 +77,7 @@ public sealed class SuiteRegistry
         var entry = new SuiteApp
         {
             Name = name,
-            Version = new Version(version.Major, version.Minor, Math.Max(0, version.Build)).ToString(),
+            Version = Updates.UpdateClient.Normalize(version).ToString(),
             ExePath = exePath,
             Platform = CurrentPlatform,
             LastSeen = DateTime.UtcNow

@@ -391,7 +391,7 @@ public sealed class UpdateClient
     // ---------- dettagli ----------------------------------------------------
 
     /// <summary>Il feed può portare un campo in più (revisione del build): resta fuori.</summary>
-    private static Version Normalize(Version v) => new(v.Major, v.Minor, Math.Max(0, v.Build));
+    internal static Version Normalize(Version v) => new(v.Major, v.Minor, Math.Max(0, v.Build));
 
     private static string? Str(JsonElement e, string name)
         => e.TryGetProperty(name, out var p) && p.ValueKind == JsonValueKind.String ? p.GetString() : null;
