@@ -39,7 +39,7 @@ public sealed class SingleInstance : IDisposable
         // Auto-reset with a repeating wait: each Set wakes the callback once, on a thread-pool
         // thread, so the handler must marshal to the UI itself. Wake-ups run one at a time, so
         // two cannot take the same queued request.
-        _wait = ThreadPool.RegisterWaitForSingleObject(_showEvent, (_, _) => { lock (_showLock) onShowRequested(); }, null, -1, false);
+        _wait = ThreadPool.RegisterWaitForSingleObject(_showEvent, (_, _) => { lock (_showLock) onShowRequested(); }, null, Timeout.Infinite, false);
     }
 
     /// <summary>A second running instance must still deliver its startup

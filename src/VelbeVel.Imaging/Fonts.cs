@@ -1,5 +1,4 @@
 using SkiaSharp;
-using VelbeVel.Imaging;
 
 namespace VelbeVel.Imaging;
 

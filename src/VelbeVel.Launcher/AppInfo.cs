@@ -18,7 +18,7 @@ public static class AppInfo
     EnvPrefix: "VELBEVEL",
     StatsUrl: SuiteSite);
 
-  public static readonly Avalonia.Media.Color Accent = Avalonia.Media.Color.Parse("#2447F5");
+  public static readonly Color Accent = Color.Parse("#2447F5");
   public static DockBranding Branding => new(Identity, Accent, Text.Strings["app.tagline"]);
 
   public const string SuiteSite = "https://suite.example";

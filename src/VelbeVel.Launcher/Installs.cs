@@ -86,7 +86,7 @@ public static class Installs
     UpdateInfo? known = null)
   {
     progress.Report((InstallPhase.Checking, 0));
-    // download() already found the update when it asked; asking again only made a second
+    // CheckUpdatesAsync already found the update when it asked; asking again only made a second
     // download fail nowhere instead of somewhere it could say.
     var update = known
       ?? await app.Updates.CheckAsync(installed?.Version ?? new Version(0, 0, 0), ct);

@@ -62,7 +62,7 @@ public sealed class UsageStats
 
     public static string BuildPing(string app, string id, Version version, string arch, bool installed, int minutes)
     {
-        return JsonSerializer.Serialize((new
+        return JsonSerializer.Serialize(new
         {
             app,
             id,
@@ -70,7 +70,7 @@ public sealed class UsageStats
             arch,
             mode = installed ? "setup" : "portable",
             minutes = Math.Clamp(minutes, 0, MaxPendingMinutes)
-        }));
+        });
     }
 
     /// <summary>

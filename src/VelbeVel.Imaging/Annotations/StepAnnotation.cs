@@ -38,8 +38,8 @@ public sealed class StepAnnotation : Annotation
         var w = font.MeasureText(s);
         // Vertical centring uses line spacing, then shifts down by the ascent to reach the
         // baseline.
-        var center = Center.Y - font.Spacing / 2;
-        canvas.DrawText(s, Center.X - w / 2, center - font.Metrics.Ascent, SKTextAlign.Left, font, text);
+        var top = Center.Y - font.Spacing / 2;
+        canvas.DrawText(s, Center.X - w / 2, top - font.Metrics.Ascent, SKTextAlign.Left, font, text);
     }
 
     /// <summary>

@@ -1,4 +1,3 @@
-using VelbeVel.Imaging;
 using static System.Math;
 using System.Runtime.InteropServices;
 namespace VelbeVel.Imaging.Scrolling;
@@ -91,7 +90,7 @@ public sealed class ScrollFrame
         int total = 0;
         for (int i = 0; i < Bins; i++)
         {
-            total += System.Math.Abs(Profile[a + i] - other.Profile[b + i]);
+            total += Abs(Profile[a + i] - other.Profile[b + i]);
         }
         return total;
     }

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using VelbeVel.Imaging;
 using static System.Math;
 namespace VelbeVel.Imaging.Scrolling;
 
@@ -126,7 +125,7 @@ public sealed class ScrollStitcher
                 // With an expected jump, ties within the cutoff go to the offset closest to it;
                 // without one, the lowest score wins and the smaller offset wins a tie.
                 bool preferO = expected > 0
-                    ? System.Math.Abs(o - expected) < System.Math.Abs(chosen - expected)
+                    ? Abs(o - expected) < Abs(chosen - expected)
                     : score[o] < score[chosen];
                 if (!preferO)
                 {

@@ -31,7 +31,7 @@ public sealed class ConfirmWindow : Window
         {
             Orientation = Orientation.Horizontal,
             Spacing = 8,
-            HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right,
+            HorizontalAlignment = HorizontalAlignment.Right,
             Children = { decline, accept },
         });
         Content = layout;

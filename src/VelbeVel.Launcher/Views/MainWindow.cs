@@ -85,7 +85,7 @@ public sealed class MainWindow : Window
 
         var body = new ScrollViewer
         {
-            HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled,
+            HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
             Content = new StackPanel
             {
                 Margin = new Thickness(22, 4, 22, 20),
@@ -224,7 +224,7 @@ public sealed class MainWindow : Window
         flyout.Items.Add(tray);
 
         var appearance = new MenuItem { Header = Text.T("menu.appearance") };
-        foreach (Appearance mode in Enum.GetValues<Appearance>())
+        foreach (var mode in Enum.GetValues<Appearance>())
         {
             // The resource key is built from the enum name in lower case, for example
             // "appearance.dark".

@@ -18,7 +18,6 @@ public sealed class AboutWindow : DockWindow
         var app = branding.App;
         Title = F("about.title", app.Name);
 
-        var version3 = version.ToString(3);
         var siblings = otherApps.Where(a => !string.Equals(a.Name, app.Name, System.StringComparison.OrdinalIgnoreCase)).ToList();
         var suite = new StackPanel { Spacing = 4 };
         suite.Children.Add(Text(T("about.suite"), "heading"));
@@ -34,7 +33,7 @@ public sealed class AboutWindow : DockWindow
         SetBody(
             Text(app.Name, "brand"),
             Text(branding.Tagline, "muted"),
-            Text(F(portable ? "about.portable" : "about.version", version3)),
+            Text(F(portable ? "about.portable" : "about.version", version.ToString(3))),
             Card(MakeLicense(new StackPanel { Spacing = 4 }, license)),
             Card(suite),
             Text(T("about.suiteName"), "muted"),
