@@ -96,33 +96,19 @@ public sealed class SuiteRegistry
 
     // ---------- file e lucchetto --------------------------------------------
 
+    // A writer's exclusive lock is waited for as Update does; any other read error, or a lock held
+    // past the last attempt, yields an empty list, never an exception.
     private List<SuiteApp> Read()
-    {
-        // A writer's exclusive lock is waited for as Update does, up to about one second.
-        for (var tentativi = 0; ; tentativi++)
+        => Retrying<List<SuiteApp>>(() =>
         {
-            try
+            if (!File.Exists(FilePath))
             {
-                if (!File.Exists(FilePath))
-                {
-                    return [];
-                }
-                // Lettura condivisa: non blocca chi scrive.
-                using var stream = new FileStream(FilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-                return Parse(stream);
-            }
-            catch (IOException) when (tentativi < 19)
-            {
-                Thread.Sleep(50);
-            }
-            catch
-            {
-                // Any other read error, or a lock held past the last attempt, yields an empty
-                // list, never an exception.
                 return [];
             }
-        }
-    }
+            // Lettura condivisa: non blocca chi scrive.
+            using var stream = new FileStream(FilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            return Parse(stream);
+        }, []);
 
     private static List<SuiteApp> Parse(Stream stream)
     {
@@ -143,6 +129,24 @@ public sealed class SuiteRegistry
 
     /// <summary>Legge, modifica e riscrive il file tenendolo bloccato, riprovando se un altro processo lo usa.</summary>
     private bool Update(Action<List<SuiteApp>> change)
+        => Retrying(() =>
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
+            // FileShare.None holds an exclusive lock across read, change and write, so two
+            // writers cannot lose each other's entries.
+            using var stream = new FileStream(FilePath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+            var apps = Parse(stream);
+            change(apps);
+
+            // Truncated before writing, since the new JSON can be shorter than the old.
+            stream.SetLength(0);
+            stream.Position = 0;
+            JsonSerializer.Serialize(stream, apps, Json);
+            return true;
+        }, false);
+
+    /// <summary>Runs <paramref name="attempt"/> until another process's lock lets it through.</summary>
+    private static T Retrying<T>(Func<T> attempt, T failed)
     {
         // At most 20 attempts, 50 ms apart: about one second of waiting for another process's
         // lock.
@@ -150,18 +154,7 @@ public sealed class SuiteRegistry
         {
             try
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
-                // FileShare.None holds an exclusive lock across read, change and write, so two
-                // writers cannot lose each other's entries.
-                using var stream = new FileStream(FilePath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
-                var apps = Parse(stream);
-                change(apps);
-
-                // Truncated before writing, since the new JSON can be shorter than the old.
-                stream.SetLength(0);
-                stream.Position = 0;
-                JsonSerializer.Serialize(stream, apps, Json);
-                return true;
+                return attempt();
             }
             catch (IOException)
             {
@@ -171,10 +164,10 @@ public sealed class SuiteRegistry
             {
                 // Errors other than I/O, such as lack of permission, fail at once without
                 // retrying.
-                return false;
+                return failed;
             }
         }
-        return false;
+        return failed;
     }
 
     private static readonly JsonSerializerOptions Json = new()
